@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Quatezo.Common.IO.CX23R;
 using Quatezo.Common.IO.SeldavikStream;
 using Xunit;
@@ -124,7 +125,9 @@ namespace Quatezo.Common.Tests
             using (var reader = _device.SignedIn("ann").OpenEventStream())
             {
                 reader.ReadEvent();
-                Assert.Throws<OperationCanceledException>(() => reader.ReadEvent(new CancellationTokenSource(500).Token));
+                var token = new CancellationTokenSource(500).Token;
+                var error = Assert.Throws<AggregateException>(() => Task.Run(() => reader.ReadEvent(token)).Wait(10000));
+                Assert.IsType<OperationCanceledException>(error.InnerException);
             }
         }
     }
