@@ -26,8 +26,7 @@ namespace Quatezo.Common.IO.WebSockets
         public Stream OpenStream(CancellationToken cancellationToken)
         {
             var socket = new ClientWebSocket();
-            if (CookieContainer != null)
-                socket.Options.Cookies = CookieContainer;
+            socket.Options.Cookies = CookieContainer;
 
             try
             {
