@@ -10,12 +10,10 @@ namespace Quatezo.Common.Utilities.Networking
     /// </summary>
     public class ServerSentEventStreamReader : IDisposable
     {
-        private readonly Stream _stream;
         private readonly StreamReader _reader;
 
         public ServerSentEventStreamReader(Stream stream)
         {
-            _stream = stream;
             _reader = new StreamReader(stream, Encoding.UTF8);
         }
 
@@ -33,7 +31,7 @@ namespace Quatezo.Common.Utilities.Networking
             StringBuilder data = null;
             try
             {
-                using (cancellationToken.Register(delegate { _stream.Dispose(); }))
+                using (cancellationToken.Register(delegate { _reader.BaseStream.Dispose(); }))
                 {
                     while (true)
                     {
