@@ -193,17 +193,18 @@ namespace Quatezo.Common.UI.Components
                     Status = Cx23rClientComponentStatus.Connected;
                 });
 
-            var stream = Client.OpenEventStream(cancellationToken);
-            
-            // This loop never exits normally. It ends only when a call throws, for example on
-            // cancellation, which triggers the reset continuation.
-            while (true)
+            using (var stream = Client.OpenEventStream(cancellationToken))
             {
-                var e = stream.ReadEvent(cancellationToken);
+                // This loop never exits normally. It ends only when a call throws, for example on
+                // cancellation, which triggers the reset continuation.
+                while (true)
+                {
+                    var e = stream.ReadEvent(cancellationToken);
                 
-                // Each event is posted separately, in read order, so State is only updated on the
-                // captured thread.
-                _syncContext.Post(() => State.Update(e));
+                    // Each event is posted separately, in read order, so State is only updated on the
+                    // captured thread.
+                    _syncContext.Post(() => State.Update(e));
+                }
             }
         }
 
