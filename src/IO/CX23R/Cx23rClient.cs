@@ -64,12 +64,12 @@ namespace Quatezo.Common.IO.CX23R
 		{
 			string path = "/api/delete_file";
 
-			var requestJsonObject = new Newtonsoft.Json.Linq.JArray();
+			var requestJsonArray = new Newtonsoft.Json.Linq.JArray();
 			foreach (string filename in filenames)
-				requestJsonObject.Add(filename);
+				requestJsonArray.Add(filename);
 			// The body is a compact JSON array, e.g. ["a.sie","b.sie"]. An empty sequence still
 			// sends [].
-			var requestData = Encoding.UTF8.GetBytes(requestJsonObject.ToString(Newtonsoft.Json.Formatting.None));
+			var requestData = Encoding.UTF8.GetBytes(requestJsonArray.ToString(Newtonsoft.Json.Formatting.None));
 
 			try
 			{
