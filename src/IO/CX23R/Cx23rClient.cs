@@ -362,7 +362,7 @@ namespace Quatezo.Common.IO.CX23R
 				client.CookieContainer = new CookieContainer();
 				client.CookieContainer.Add(new Cookie(
 					"authorization_key",
-					AuthorizationKey.ToString(),
+					AuthorizationKey,
 					"/",
 					_host));
 			}
